@@ -88,7 +88,7 @@ namespace Zennorio.ErrorReport
         /// Never throws. On failure filePath is null and exception holds the cause, or is null when
         /// the builder or the directory path was missing.
         /// </summary>
-        public static bool TrySave(ErrorReportBuilder errorReportBuilder, string directoryPath, out string filePath, out Exception exception)
+        public static bool TrySave(ErrorReport errorReportBuilder, string directoryPath, out string filePath, out Exception exception)
         {
             filePath = null;
             exception = null;
@@ -122,7 +122,7 @@ namespace Zennorio.ErrorReport
             }
         }
 
-        public static Task<Tuple<bool, Exception>> TrySaveAndSendAsync(ErrorReportBuilder errorReportBuilder, string directoryPath)
+        public static Task<Tuple<bool, Exception>> TrySaveAndSendAsync(ErrorReport errorReportBuilder, string directoryPath)
         {
             return TrySaveAndSendAsync(errorReportBuilder, directoryPath, CancellationToken.None);
         }
@@ -131,7 +131,7 @@ namespace Zennorio.ErrorReport
         /// Runs on the thread pool, so saving and sending never block the caller. Item1 is true
         /// only when the report was both sent and deleted.
         /// </summary>
-        public static Task<Tuple<bool, Exception>> TrySaveAndSendAsync(ErrorReportBuilder errorReportBuilder, string directoryPath, CancellationToken cancellationToken, IProgress<int> progress = null)
+        public static Task<Tuple<bool, Exception>> TrySaveAndSendAsync(ErrorReport errorReportBuilder, string directoryPath, CancellationToken cancellationToken, IProgress<int> progress = null)
         {
             return Task.Run(async () =>
             {
@@ -158,6 +158,7 @@ namespace Zennorio.ErrorReport
         /// </summary>
         private static async Task<Tuple<bool, Exception>> TrySendAsync(string filePath, CancellationToken token, IProgress<int> progress, bool allowConcurrentSending)
         {
+            var setFlag = false;
             try
             {
                 if (!allowConcurrentSending)
@@ -170,6 +171,7 @@ namespace Zennorio.ErrorReport
                         }
 
                         isSendingOneOrMoreFiles = true;
+                        setFlag = true;
                     }
                 }
 
@@ -187,9 +189,9 @@ namespace Zennorio.ErrorReport
             }
             finally
             {
-                // Resets the flag only on the path that set it. An early return caused by a busy
-                // flag also reaches this code and clears the other sender's flag.
-                if (!allowConcurrentSending)
+                // Resets the flag only on the path that set it, so an early return caused by a
+                // busy flag leaves the other sender's flag alone.
+                if (setFlag)
                 {
                     lock (isSendingLock)
                     {

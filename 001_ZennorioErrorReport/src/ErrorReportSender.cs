@@ -124,7 +124,7 @@ namespace Zennorio.ErrorReport
 
                 form.Add(content, "file", fileName);
 
-                using (var response = await client.PostAsync("https://reports.example/error-report/v1/upload", form, cancellationToken))
+                using (var response = await client.PostAsync(Environment.GetEnvironmentVariable("ZENNORIO_ERROR_REPORT_URL") ?? "https://reports.example/error-report/v1/upload", form, cancellationToken))
                 {
                     // Any status other than 200, including other 2xx codes, counts as failure and
                     // the file is kept.

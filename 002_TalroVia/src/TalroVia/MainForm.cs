@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 using Zennorio.Bluetooth;
+using Zennorio.ErrorReport;
 using Zennorio.Gui;
 
 using Newtonsoft.Json;
@@ -865,7 +866,7 @@ namespace TalroVia
             });
         }
 
-        BleNotifier bleDataSource;
+        SimpleBleNotifier.BleNotifier bleDataSource;
         private void btnBleConnect_Click(object sender, EventArgs e)
         {
             try

@@ -12,6 +12,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Zennorio.ErrorReport;
 
 namespace TalroVia
 {
