@@ -129,8 +129,12 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         /// </summary>
         private void Notify()
         {
-            while (ValueChanged == null && !device.IsDisposed)
+            while (ValueChanged == null)
             {
+                if (device.IsDisposed)
+                {
+                    return;
+                }
                 Thread.Sleep(10);
             }
             try

@@ -87,8 +87,8 @@ namespace TalroVia.Tests
         {
             var port = "/dev/ttyUSB97";
             var timer = Path.Combine(Ui.TempFolder("com"), "timer");
-            using (var socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={timer}") { UseShellExecute = false }))
             using (var form = Ui.Start())
+            using (var socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={timer}") { UseShellExecute = false }))
             {
                 try
                 {
@@ -150,12 +150,13 @@ namespace TalroVia.Tests
                     Ui.Get<SimpleBleNotifier.BleNotifier>(form, "bleDataSource").StatusChanged += statuses.Enqueue;
                     Environment.SetEnvironmentVariable("BLE_STANDIN_NAME", "MSTIMER-01");
                     Ui.Click(form, "btnBleConnect");
-                    var instrument = System.Threading.Tasks.Task.Run(() => new FileStream(feed, FileMode.Open, FileAccess.Write, FileShare.ReadWrite));
-                    Ui.PumpUntil(() => instrument.IsCompleted, "the feed's reader");
-                    instrument.Result.Write(Ui.Frame(2222), 0, 5);
-                    instrument.Result.Flush();
+                    FileStream instrument = null;
+                    System.Threading.Tasks.Task.Run(() => instrument = new FileStream(feed, FileMode.Open, FileAccess.Write, FileShare.ReadWrite));
+                    Ui.PumpUntil(() => instrument != null, "the feed's reader");
+                    instrument.Write(Ui.Frame(2222), 0, 5);
+                    instrument.Flush();
                     Ui.PumpUntil(() => Ui.Display(form) == "2222", "the reading");
-                    instrument.Result.Dispose();
+                    instrument.Dispose();
                     Ui.PumpUntil(() => statuses.Count == 4 && statusText.Text == "Connected.", "a reconnection");
                     Ui.Click(form, "btnBleDisconnect");
                     Assert.Equal("Disconnected.", statusText.Text);
