@@ -115,6 +115,7 @@ namespace TalroVia.Tests
                 finally
                 {
                     socat.Kill();
+                    File.Delete(port);
                 }
             }
         }
