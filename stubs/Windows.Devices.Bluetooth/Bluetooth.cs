@@ -42,7 +42,7 @@ namespace Windows.Devices.Bluetooth
 
         public Task<Radio> GetRadioAsync()
         {
-            var isOn = !string.IsNullOrEmpty(FeedPath) && File.Exists(FeedPath);
+            var isOn = File.Exists(FeedPath);
             return Task.FromResult(new Radio { State = isOn ? RadioState.On : RadioState.Off });
         }
     }
