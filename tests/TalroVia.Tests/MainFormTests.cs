@@ -39,6 +39,8 @@ namespace TalroVia.Tests
                 wrongChecksum[4] ^= 1;
                 Ui.Feed(form, wrongChecksum);
                 Assert.Equal("1337", Ui.Display(form));
+                Ui.Feed(form, 0x0a, 0x0b, 0x00, 0x0a, 0x0b, 0x00, 0x0a, 0x0b, 0x00, 0x05, 0x1e, 0x00, 0x05, 0x1e, 0x00, 0x05, 0x1e, 0x00);
+                Assert.Equal("1337", Ui.Display(form));
 
                 Ui.Get<RadioButton>(form, "rbUltrasonic").Checked = true;
                 Ui.Feed(form, Ui.Legacy1234);

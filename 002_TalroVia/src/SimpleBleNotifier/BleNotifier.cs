@@ -49,10 +49,9 @@ namespace SimpleBleNotifier
                         return;
                     _status = value;
                 }
-                // Raised outside the lock so a handler can read Status without deadlocking;
-                // _status is read unlocked here, so a concurrent change may report the newer
-                // value.
-                StatusChanged?.Invoke(_status);
+                // Raised outside the lock so a handler can read Status without deadlocking; each
+                // event reports the value it set, even when a concurrent change follows.
+                StatusChanged?.Invoke(value);
             }
         }
 
@@ -154,9 +153,11 @@ namespace SimpleBleNotifier
                 Status = BleStatus.Connected;
 
                 characteristic.ValueChanged += Characteristic_ValueChanged;
-                // Subscribed only after a full setup, so a disconnect during setup is not seen
-                // through this handler.
+                // Subscribed only after a full setup, so a link lost during setup raised no event
+                // here and is handled through the current state instead.
                 bleDevice.ConnectionStatusChanged += BleDevice_ConnectionStatusChanged;
+                if (bleDevice.ConnectionStatus != BluetoothConnectionStatus.Connected)
+                    BleDevice_ConnectionStatusChanged(bleDevice, null);
             }
             catch (Exception exc)
             {
@@ -228,8 +229,8 @@ namespace SimpleBleNotifier
             try
             {
                 // Any state other than Connected is treated as lost: status moves to Connecting
-                // and searching restarts.
-                if (bleDevice.ConnectionStatus != BluetoothConnectionStatus.Connected)
+                // and searching restarts. An event from a device already replaced is ignored.
+                if (sender == bleDevice && sender.ConnectionStatus != BluetoothConnectionStatus.Connected)
                 {
                     Status = BleStatus.Connecting;
 

@@ -92,7 +92,7 @@ namespace TalroVia
             connManager = RuntimeAssemblyLoader.CreateBleConnectionManager(config);
 
             connManager.DebugLog += (msg, ex, file, member, line) => FLog.Debug("[BLE CONN MGR]" + msg, ex, file, member, line);
-            connManager.ErrorLog += (msg, ex, file, member, line) => FLog.Debug("[BLE CONN MGR]" + msg, ex, file, member, line);
+            connManager.ErrorLog += (msg, ex, file, member, line) => FLog.Error("[BLE CONN MGR]" + msg, ex, file, member, line);
             connManager.Notify += OnConnManager_Notify;
         }
 

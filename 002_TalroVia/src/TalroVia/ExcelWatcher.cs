@@ -48,7 +48,7 @@ namespace TalroVia
                     // Any earlier currentApp is overwritten without disposal, and only the GC
                     // sweep can release it.
                     currentApp = Zennorio.ExcelInterop.ExcelInterop.Application.GetRunningApplication();
-                    if (currentApp?.IsInteropWorking != true) return false;
+                    if (currentApp?.IsInteropWorking != true) { ReleaseInterop(); return false; }
                     if (currentApp?.HasWorksheet == true) return true;
                 }
                 catch (Exception ex)

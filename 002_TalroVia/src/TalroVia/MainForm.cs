@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
@@ -390,7 +391,8 @@ namespace TalroVia
         /// </summary>
         void onValidData(double displayValue, DateTime timestamp)
         {
-            settings.portname = serialPort.PortName;
+            // A BLE reading leaves the last serial port as it was.
+            if (serialPort.IsOpen) { settings.portname = serialPort.PortName; }
             settings.devicetype = deviceType.ToString();
             SaveSettings();
 
@@ -429,7 +431,9 @@ namespace TalroVia
                     )
                 {
                     var sDisplayValue = $"{buffer[1]:x2}{buffer[0]:x2}";
-                    displayValue = double.Parse(sDisplayValue);
+                    // Only decimal digits form a reading, so noise with hex digits above 9 is no
+                    // frame.
+                    if (!double.TryParse(sDisplayValue, NumberStyles.None, CultureInfo.InvariantCulture, out displayValue)) { return false; }
                     if (deviceType == DeviceType.UltrasonicTimer)
                     {
                         displayValue /= 10;

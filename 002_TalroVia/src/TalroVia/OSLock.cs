@@ -94,9 +94,10 @@ namespace TalroVia
                 if (!IsMutexAcquired)
                     return;
 
-                _isMutexAcquired = false;
-                // ReleaseMutex must run on the thread that acquired the mutex, or it throws.
+                // ReleaseMutex must run on the thread that acquired the mutex, or it throws; the
+                // flag is cleared only after it succeeds, so the lock can still be released.
                 mutex.ReleaseMutex();
+                _isMutexAcquired = false;
             }
         }
 

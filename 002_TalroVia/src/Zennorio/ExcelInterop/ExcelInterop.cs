@@ -135,8 +135,18 @@ namespace Zennorio.ExcelInterop
                         // A disposed wrapper reports false instead of throwing, so polling code
                         // can treat disposal as a lost connection.
                         if (IsDisposed) return false;
-                        using (var wbs = GetWorkbooks())
-                            return wbs?.IsInteropWorking ?? false;
+                        try
+                        {
+                            // Reading the workbooks goes through COM as well, so an exited or
+                            // disconnected Excel reports false here too.
+                            using (var wbs = GetWorkbooks())
+                                return wbs?.IsInteropWorking ?? false;
+                        }
+                        catch (Exception e)
+                        {
+                            Zennorio.Log.FLog.Warn("Office interop failure detected!", e);
+                            return false;
+                        }
                     }
                 }
             }
