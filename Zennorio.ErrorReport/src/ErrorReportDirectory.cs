@@ -66,19 +66,19 @@ namespace Zennorio.ErrorReport
         {
             Directory.CreateDirectory(directoryPath);
 
-            var fileInfos = Directory
+            var filePaths = Directory
                 .GetFiles(directoryPath, "*", SearchOption.TopDirectoryOnly)
                 .ToList();
             // Name order stands in for age, so this only removes the oldest reports if file names
             // sort chronologically.
-            fileInfos.Sort(StringComparer.OrdinalIgnoreCase);
+            filePaths.Sort(StringComparer.OrdinalIgnoreCase);
 
             // A failed delete still drops the entry from the list, so the loop always ends even
             // when files cannot be removed.
-            while (fileInfos.Count >= 10)
+            while (filePaths.Count >= 10)
             {
-                var oldestFile = fileInfos[0];
-                fileInfos.RemoveAt(0);
+                var oldestFile = filePaths[0];
+                filePaths.RemoveAt(0);
 
                 TryDeleteFile(oldestFile);
             }
@@ -86,16 +86,16 @@ namespace Zennorio.ErrorReport
 
         /// <summary>
         /// Never throws. On failure filePath is null and exception holds the cause, or is null when
-        /// the builder or the directory path was missing.
+        /// the report or the directory path was missing.
         /// </summary>
-        public static bool TrySave(ErrorReport errorReportBuilder, string directoryPath, out string filePath, out Exception exception)
+        public static bool TrySave(ErrorReport errorReport, string directoryPath, out string filePath, out Exception exception)
         {
             filePath = null;
             exception = null;
 
             try
             {
-                if (errorReportBuilder == null)
+                if (errorReport == null)
                 {
                     return false;
                 }
@@ -108,8 +108,8 @@ namespace Zennorio.ErrorReport
                 // The quota runs before the new file exists, so the fresh report is never among
                 // the deleted ones.
                 EnforceDirectoryQuota(directoryPath);
-                filePath = Path.Combine(directoryPath, errorReportBuilder.ExpectedFileName);
-                errorReportBuilder.SaveToFile(filePath);
+                filePath = Path.Combine(directoryPath, errorReport.ExpectedFileName);
+                errorReport.SaveToFile(filePath);
                 return true;
             }
             catch (Exception ex)
@@ -122,20 +122,20 @@ namespace Zennorio.ErrorReport
             }
         }
 
-        public static Task<Tuple<bool, Exception>> TrySaveAndSendAsync(ErrorReport errorReportBuilder, string directoryPath)
+        public static Task<Tuple<bool, Exception>> TrySaveAndSendAsync(ErrorReport errorReport, string directoryPath)
         {
-            return TrySaveAndSendAsync(errorReportBuilder, directoryPath, CancellationToken.None);
+            return TrySaveAndSendAsync(errorReport, directoryPath, CancellationToken.None);
         }
 
         /// <summary>
         /// Runs on the thread pool, so saving and sending never block the caller. Item1 is true
         /// only when the report was both sent and deleted.
         /// </summary>
-        public static Task<Tuple<bool, Exception>> TrySaveAndSendAsync(ErrorReport errorReportBuilder, string directoryPath, CancellationToken cancellationToken, IProgress<int> progress = null)
+        public static Task<Tuple<bool, Exception>> TrySaveAndSendAsync(ErrorReport errorReport, string directoryPath, CancellationToken cancellationToken, IProgress<int> progress = null)
         {
             return Task.Run(async () =>
             {
-                if (!TrySave(errorReportBuilder, directoryPath, out var filePath, out var exception))
+                if (!TrySave(errorReport, directoryPath, out var filePath, out var exception))
                 {
                     return Tuple.Create(false, exception);
                 }

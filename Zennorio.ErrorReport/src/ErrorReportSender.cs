@@ -27,13 +27,13 @@ namespace Zennorio.ErrorReport
             /// The wrapped content's headers are copied so Content-Type and Content-Length stay the
             /// same after wrapping.
             /// </summary>
-            public ProgressableStreamContent(HttpContent _content, int bufferSize, Action<long, long> _progress)
+            public ProgressableStreamContent(HttpContent content, int bufferSize, Action<long, long> progress)
             {
                 if (bufferSize <= 0) { throw new ArgumentOutOfRangeException("bufferSize"); }
 
-                content = _content ?? throw new ArgumentNullException("_content");
+                this.content = content ?? throw new ArgumentNullException("content");
                 this.bufferSize = bufferSize;
-                progress = _progress ?? throw new ArgumentNullException("_progress");
+                this.progress = progress ?? throw new ArgumentNullException("progress");
 
                 foreach (var h in content.Headers)
                 {
@@ -51,11 +51,11 @@ namespace Zennorio.ErrorReport
                     TryComputeLength(out var size);
                     var bytesUploaded = 0L;
 
-                    using (var content = await this.content.ReadAsStreamAsync())
+                    using (var contentStream = await content.ReadAsStreamAsync())
                     {
                         while (true)
                         {
-                            var length = content.Read(buffer, 0, buffer.Length);
+                            var length = contentStream.Read(buffer, 0, buffer.Length);
                             if (length <= 0)
                             {
                                 break;
