@@ -178,8 +178,7 @@ namespace SimpleBleNotifier
             try
             {
                 // Copies the buffer into a new array so subscribers receive a plain byte array.
-                var r = args.CharacteristicValue.ToArray();
-                DataReceived?.Invoke(r);
+                DataReceived?.Invoke(args.CharacteristicValue.ToArray());
             }
             catch (Exception exc)
             {
@@ -211,7 +210,7 @@ namespace SimpleBleNotifier
 
                     // Awaits only the start of the async void method, not the completion of its
                     // GATT setup.
-                    await Task.Run(new Action(RegisterNotificationTaskCore));
+                    await Task.Run(RegisterNotificationTaskCore);
                 }
             }
             catch (Exception exc)
