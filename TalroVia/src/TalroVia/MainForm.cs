@@ -216,7 +216,7 @@ namespace TalroVia
                     BleLog
                     );
                 bleDataSource.StatusChanged += BleDataSource_StatusChanged;
-                bleDataSource.DataReceived += BleDataSource_DataReceived; ;
+                bleDataSource.DataReceived += BleDataSource_DataReceived;
 
                 // Called once to set up the BLE buttons. hasBluetoothRadio is still false here, so
                 // both buttons stay disabled until the timer finds a radio.
@@ -282,9 +282,9 @@ namespace TalroVia
 
         }
 
-        public static void HandleExceptionOnUI(TalroViaErrorReport pullingErrorReport)
+        public static void HandleExceptionOnUI(TalroViaErrorReport errorReport)
         {
-            var errorReportForm = new ErrorReportForm { errorReport = pullingErrorReport };
+            var errorReportForm = new ErrorReportForm { errorReport = errorReport };
             errorReportForm.ShowDialog(form);
         }
 
@@ -463,10 +463,10 @@ namespace TalroVia
                 // Checking the marker first skips the checksum for any window that cannot start a
                 // frame.
                 if (buffer[0] != 0xFF) { return false; }
-                var cs = CRC16.ComputeChecksum(buffer, 1, 2);
+                var checksum = CRC16.ComputeChecksum(buffer, 1, 2);
 
-                var msgcs = BitConverter.ToUInt16(buffer, 3);
-                if (cs != msgcs) { return false; }
+                var messageChecksum = BitConverter.ToUInt16(buffer, 3);
+                if (checksum != messageChecksum) { return false; }
 
                 displayValue = BitConverter.ToUInt16(buffer, 1);
                 return true;
@@ -796,7 +796,7 @@ namespace TalroVia
         /// Runs every second. BLE is stopped when the radio turns off, and the buttons are
         /// refreshed only when the radio state changes.
         /// </summary>
-        private void tmrBluetootchChecker_Tick(object sender, EventArgs e)
+        private void tmrBluetoothChecker_Tick(object sender, EventArgs e)
         {
             try
             {
@@ -937,11 +937,11 @@ namespace TalroVia
                 bluetoothSerialPorts = BluetoothSerialPortInfo.FindPorts();
             }
             catch { }
-            var ignoredUsbPorts = serialPortInfos.Where(serialPort => !bluetoothSerialPorts.Where(bthport => bthport.PortName == serialPort.PortName).Any());
+            var usbPorts = serialPortInfos.Where(serialPort => !bluetoothSerialPorts.Where(bthport => bthport.PortName == serialPort.PortName).Any());
 
             var bluetoothPorts = bluetoothSerialPorts.Where(p => p.IsOutgoing).Select(p => new SerialPortInfo(p.PortName, p.DeviceManagerName, p.BluetoothName));
 
-            var allSerialPorts = ignoredUsbPorts.Concat(bluetoothPorts);
+            var allSerialPorts = usbPorts.Concat(bluetoothPorts);
 
             return allSerialPorts.Where(p => IsValidComDeviceName(p.DeviceName)).ToArray();
         }
@@ -985,7 +985,7 @@ namespace TalroVia
         private Button btnBleDisconnect;
         private Button btnBleConnect;
         private Button btnBluetoothSettings;
-        private System.Windows.Forms.Timer tmrBluetootchChecker;
+        private System.Windows.Forms.Timer tmrBluetoothChecker;
         private Label lblBluetoothStatus;
 
         private void InitializeComponent()
@@ -1022,7 +1022,7 @@ namespace TalroVia
             this.lblBleStatus = new StatusLabel();
             this.btnBleDisconnect = new Button();
             this.btnBleConnect = new Button();
-            this.tmrBluetootchChecker = new System.Windows.Forms.Timer(this.components);
+            this.tmrBluetoothChecker = new System.Windows.Forms.Timer(this.components);
             this.comControlTableLayout.SuspendLayout();
             this.gbRecording.SuspendLayout();
             this.gbSelectDevice.SuspendLayout();
@@ -1386,11 +1386,11 @@ namespace TalroVia
             this.btnBleConnect.UseVisualStyleBackColor = true;
             this.btnBleConnect.Click += new EventHandler(this.btnBleConnect_Click);
             // 
-            // tmrBluetootchChecker
+            // tmrBluetoothChecker
             // 
-            this.tmrBluetootchChecker.Enabled = true;
-            this.tmrBluetootchChecker.Interval = 1000;
-            this.tmrBluetootchChecker.Tick += new EventHandler(this.tmrBluetootchChecker_Tick);
+            this.tmrBluetoothChecker.Enabled = true;
+            this.tmrBluetoothChecker.Interval = 1000;
+            this.tmrBluetoothChecker.Tick += new EventHandler(this.tmrBluetoothChecker_Tick);
             // 
             // MainForm
             // 
