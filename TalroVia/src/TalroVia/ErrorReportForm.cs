@@ -60,7 +60,7 @@ namespace TalroVia
 		{
 			if (this.errorReport != null)
 			{
-				TalroViaErrorReport.SaveAndSendResult saveAndSendResult = await this.errorReport.TrySaveAndSendAsync(CancellationToken.None, null);
+				await this.errorReport.TrySaveAndSendAsync(CancellationToken.None, null);
 				// Both windows close once the attempt ends, whether or not it succeeded.
 				this.Close();
 				MainForm.form.Close();

@@ -56,14 +56,14 @@ namespace TalroVia
 				TalroViaErrorReport talroViaErrorReport = new TalroViaErrorReport()
 				{
 					HasException = true,
-					IsFatalError = new bool?(false)
+					IsFatalError = false
 				};
 				// Must run before AddInfoTxt, which reads AppName, AppVersion and PlatformName.
 				talroViaErrorReport.LoadAppInfo();
 				talroViaErrorReport.AddInfoTxt(exception);
 				result = talroViaErrorReport;
 			}
-			catch (Exception exception1)
+			catch
 			{
 				result = null;
 			}
@@ -85,14 +85,14 @@ namespace TalroVia
 				TalroViaErrorReport talroViaErrorReport = new TalroViaErrorReport()
 				{
 					HasException = true,
-					IsFatalError = new bool?(isFatalError)
+					IsFatalError = isFatalError
 				};
 				talroViaErrorReport.LoadAppInfo();
 				talroViaErrorReport.AddInfoTxt(exception);
 				talroViaErrorReport.AddDeviceId();
 				result = talroViaErrorReport;
 			}
-			catch (Exception exception1)
+			catch
 			{
 				result = null;
 			}
@@ -120,10 +120,9 @@ namespace TalroVia
 			string systemUUID;
 			try
 			{
-				string str = TalroViaErrorReport.GetSystemUUID();
-				systemUUID = (str != null ? str.Trim() : null);
+				systemUUID = TalroViaErrorReport.GetSystemUUID()?.Trim();
 			}
-			catch (Exception exception)
+			catch
 			{
 				systemUUID = null;
 			}
@@ -132,28 +131,28 @@ namespace TalroVia
 
 		private static string GetSystemUUID()
 		{
-			List<string> strs = new List<string>();
+			List<string> uuids = new List<string>();
 			using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT UUID FROM Win32_ComputerSystemProduct"))
 			{
-				using (ManagementObjectCollection mangementObjectCollections = managementObjectSearcher.Get())
+				using (ManagementObjectCollection managementObjects = managementObjectSearcher.Get())
 				{
-					foreach (ManagementBaseObject mangementObjectCollection in mangementObjectCollections)
+					foreach (ManagementBaseObject managementObject in managementObjects)
 					{
 						try
 						{
-							string item = mangementObjectCollection["UUID"] as string;
-							if (item == null)
+							string uuid = managementObject["UUID"] as string;
+							if (uuid == null)
 							{
 								continue;
 							}
-							strs.Add(item);
+							uuids.Add(uuid);
 						}
 						finally
 						{
 							// Each WMI object is disposed as soon as it is read.
-							if (mangementObjectCollection != null)
+							if (managementObject != null)
 							{
-								((IDisposable)mangementObjectCollection).Dispose();
+								((IDisposable)managementObject).Dispose();
 							}
 						}
 					}
@@ -161,12 +160,12 @@ namespace TalroVia
 			}
 			// Sorting makes the joined id independent of WMI enumeration order, e.g. "B" and "A"
 			// always give "A,B". No UUIDs gives null.
-			strs.Sort();
-			if (strs == null || strs.Count <= 0)
+			uuids.Sort();
+			if (uuids == null || uuids.Count <= 0)
 			{
 				return null;
 			}
-			return string.Join(",", strs.ToArray());
+			return string.Join(",", uuids.ToArray());
 		}
 
 		private void LoadAppInfo()
@@ -204,55 +203,55 @@ namespace TalroVia
 			this.Info = null;
 			try
 			{
-				StringBuilder tmp__1 = new StringBuilder();
-				tmp__1.AppendLine("Application:");
-				tmp__1.Append("  Name: ");
-				tmp__1.AppendLine(this.AppName);
-				tmp__1.Append("  Version: ");
-				tmp__1.AppendLine(this.AppVersion.ToString());
-                tmp__1.Append("  Platform: ");
-                tmp__1.AppendLine(this.PlatformName);
-				tmp__1.Append("  Command line: ");
-				tmp__1.AppendLine(Environment.CommandLine);
-				tmp__1.Append("  Current directory: ");
-				tmp__1.AppendLine(Environment.CurrentDirectory);
-                tmp__1.Append("  Language: ");
-                tmp__1.AppendLine(this.AppLanguage != null ? this.AppLanguage.ToString() : null);
-				tmp__1.Append("  Current project: ");
-				tmp__1.AppendLine(this.CurrentProjectName);
-				tmp__1.AppendLine();
+				StringBuilder info = new StringBuilder();
+				info.AppendLine("Application:");
+				info.Append("  Name: ");
+				info.AppendLine(this.AppName);
+				info.Append("  Version: ");
+				info.AppendLine(this.AppVersion.ToString());
+                info.Append("  Platform: ");
+                info.AppendLine(this.PlatformName);
+				info.Append("  Command line: ");
+				info.AppendLine(Environment.CommandLine);
+				info.Append("  Current directory: ");
+				info.AppendLine(Environment.CurrentDirectory);
+                info.Append("  Language: ");
+                info.AppendLine(this.AppLanguage != null ? this.AppLanguage.ToString() : null);
+				info.Append("  Current project: ");
+				info.AppendLine(this.CurrentProjectName);
+				info.AppendLine();
 				Thread thread = Thread.CurrentThread;
-				tmp__1.AppendLine("Other:");
+				info.AppendLine("Other:");
 				if (this.IsFatalError.HasValue)
 				{
-					tmp__1.Append("  Fatal error: ");
-					tmp__1.AppendLine(this.IsFatalError.Value.ToString());
+					info.Append("  Fatal error: ");
+					info.AppendLine(this.IsFatalError.Value.ToString());
 				}
-				tmp__1.Append("  UtcNow: ");
+				info.Append("  UtcNow: ");
 				// The "K" specifier writes a trailing Z for the UTC time.
-				tmp__1.AppendLine(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssK"));
-				tmp__1.Append("  OS: ");
-				tmp__1.AppendLine(Environment.OSVersion.VersionString);
-				tmp__1.Append("  WorkingSet: ");
+				info.AppendLine(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssK"));
+				info.Append("  OS: ");
+				info.AppendLine(Environment.OSVersion.VersionString);
+				info.Append("  WorkingSet: ");
 				// Invariant "N0" gives comma grouping regardless of user culture, e.g. 123456789
 				// becomes "123,456,789".
-				tmp__1.AppendLine(Environment.WorkingSet.ToString("N0", CultureInfo.InvariantCulture));
-				tmp__1.Append("  CurrentThread.CurrentCulture: ");
-				tmp__1.AppendLine(thread.CurrentCulture.ToString());
-				tmp__1.Append("  CurrentThread.CurrentUICulture: ");
-				tmp__1.AppendLine(thread.CurrentUICulture.ToString());
-				tmp__1.Append("  Region: ");
-				tmp__1.AppendLine(RegionInfo.CurrentRegion.EnglishName);
-				tmp__1.Append("  Time zone: ");
-				tmp__1.AppendLine(TimeZoneInfo.Local.DisplayName);
+				info.AppendLine(Environment.WorkingSet.ToString("N0", CultureInfo.InvariantCulture));
+				info.Append("  CurrentThread.CurrentCulture: ");
+				info.AppendLine(thread.CurrentCulture.ToString());
+				info.Append("  CurrentThread.CurrentUICulture: ");
+				info.AppendLine(thread.CurrentUICulture.ToString());
+				info.Append("  Region: ");
+				info.AppendLine(RegionInfo.CurrentRegion.EnglishName);
+				info.Append("  Time zone: ");
+				info.AppendLine(TimeZoneInfo.Local.DisplayName);
 				// Blank exception text leaves out the Exception section entirely.
 				if (!string.IsNullOrWhiteSpace(exception))
 				{
-					tmp__1.AppendLine();
-					tmp__1.AppendLine("Exception:");
-					tmp__1.Append(exception);
+					info.AppendLine();
+					info.AppendLine("Exception:");
+					info.Append(exception);
 				}
-				this.Info = tmp__1.ToString();
+				this.Info = info.ToString();
 				base.AddTextFile("info.txt", this.Info);
 			}
 			catch
@@ -270,9 +269,9 @@ namespace TalroVia
 			}
 			// Uses the same name rule as TrySaveAndSendAsync, so both write to the same file for a
 			// given report.
-			string str = ErrorReport.ToFileName((this.HasException ? "ErrorReport" : "Logs"), this.AppName, this.AppVersion, this.PlatformName);
-			string str1 = Path.Combine(errorReportsDirPath, str);
-			return base.TrySave(str1);
+			string fileName = ErrorReport.ToFileName((this.HasException ? "ErrorReport" : "Logs"), this.AppName, this.AppVersion, this.PlatformName);
+			string filePath = Path.Combine(errorReportsDirPath, fileName);
+			return base.TrySave(filePath);
 		}
 
 		public async Task<TalroViaErrorReport.SaveAndSendResult> TrySaveAndSendAsync(CancellationToken cancellationToken, IProgress<int> progress = null)
@@ -286,12 +285,12 @@ namespace TalroVia
 			}
 			else
 			{
-				string str = ErrorReport.ToFileName((this.HasException ? "ErrorReport" : "Logs"), this.AppName, this.AppVersion, this.PlatformName);
-				string str1 = Path.Combine(errorReportsDirPath, str);
-				bool flag = await base.TrySaveAndSendAsync(str1, cancellationToken, progress);
+				string fileName = ErrorReport.ToFileName((this.HasException ? "ErrorReport" : "Logs"), this.AppName, this.AppVersion, this.PlatformName);
+				string filePath = Path.Combine(errorReportsDirPath, fileName);
+				bool sent = await base.TrySaveAndSendAsync(filePath, cancellationToken, progress);
 				// The path is returned even when sending fails, letting the caller delete the file
 				// or leave it for BeginSendUnsentReports.
-				saveAndSendResult = new TalroViaErrorReport.SaveAndSendResult(flag, str1);
+				saveAndSendResult = new TalroViaErrorReport.SaveAndSendResult(sent, filePath);
 			}
 			return saveAndSendResult;
 		}
