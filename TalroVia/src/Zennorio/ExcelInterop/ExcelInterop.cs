@@ -478,7 +478,7 @@ namespace Zennorio.ExcelInterop
             // The ProgID is present only when Excel's COM server is registered, so this tests
             // installation without starting Excel.
             var xlType = Type.GetTypeFromProgID("Excel.Application");
-            return xlType != null ? true : false;
+            return xlType != null;
         }
 
         public static bool IsExcelRunning()
